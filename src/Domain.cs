@@ -144,6 +144,9 @@ public static class Ticket{
   return lines;
  }
 }
+public interface IJournal{Record Find(string id);void Save(Record record);}
+public interface IBackend{System.Threading.Tasks.Task<bool> Start(Job j);System.Threading.Tasks.Task Ack(Record r);}
+public interface IPrinter{void Print(Receipt receipt);}
 public sealed class Coordinator{
  readonly IJournal journal;readonly IBackend backend;readonly IPrinter printer;
  public Coordinator(IJournal j,IBackend b,IPrinter p){journal=j;backend=b;printer=p;}
