@@ -13,7 +13,7 @@ public sealed class ApiError:Exception{
  public int Status;public ApiError(string message,int status):base(message){Status=status;}
 }
 public sealed class Backend:IBackend,IDisposable{
- public const string Origin="https://api.example";
+ public static readonly string Origin=Environment.GetEnvironmentVariable("RALTETIX_ORIGIN")??"https://api.example";
  public const string Version="1.3.0";
  readonly HttpClient http;readonly string token;
  public Backend(string value){
