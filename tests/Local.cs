@@ -34,12 +34,12 @@ public abstract class Local{
    schema=1,paper_mm=80,copies=1,reference="A-1",state="PAGADO",currency="USD",customer="Ana",delivery="Retiro en tienda",
    total_units=300000000,items=new[]{new Item{name="Café",quantity=2,line_units=200000000},new Item{name="Pan",quantity=1,line_units=100000000}}}};
  }
- /// <summary>Waits up to 30 s for a PDF not in before to be written whole to ~/PDF, and returns its text.</summary>
- public static string[] Pdfs(){var d=Path.Combine(Environment.GetEnvironmentVariable("HOME"),"PDF");return Directory.Exists(d)?Directory.GetFiles(d,"*.pdf"):new string[0];}
- public static string NewPdf(string[] before){
+ /// <summary>Waits up to 30 s for a PDF written whole to ~/PDF since a time, and returns its text.</summary>
+ public static string NewPdf(DateTime since){
+  var folder=new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("HOME"),"PDF"));
   for(int i=0;i<300;i++,Thread.Sleep(100)){
-   var f=Pdfs().Except(before).FirstOrDefault();
-   var text=f==null?"":Encoding.ASCII.GetString(File.ReadAllBytes(f));
+   var f=folder.Exists?folder.GetFiles("*.pdf").FirstOrDefault(x=>x.LastWriteTimeUtc>=since):null;
+   var text=f==null?"":Encoding.ASCII.GetString(File.ReadAllBytes(f.FullName));
    if(text.TrimEnd().EndsWith("%%EOF"))return text;
   }
   return null;

@@ -11,8 +11,8 @@ public class PrintTests:Local{
  [Fact]public void ReceiptComesOutOfTheQueueWithAPageForEachCopy(){
   var r=Job().receipt;r.copies=2;r.paper_mm=58;
   r.qr=new Qr{text="https://example.com/A-1",quiet=4,modules=new[]{"101","010","101"}};
-  var before=Pdfs();new Printer("PDF").Print(r);
-  Assert.Equal(2,Regex.Matches(NewPdf(before),@"/Type\s*/Page(?!s)").Count);
+  var since=DateTime.UtcNow;new Printer("PDF").Print(r);
+  Assert.Equal(2,Regex.Matches(NewPdf(since),@"/Type\s*/Page(?!s)").Count);
   Assert.Equal("La impresora no está disponible.",Assert.Throws<InvalidOperationException>(()=>new Printer("NoHay").Print(r)).Message);
  }
  [Fact]public void StatusReadsTheQueue(){
@@ -23,12 +23,16 @@ public class PrintTests:Local{
  [Fact]public async Task OnePassPrintsTheJobOfferedAndAcknowledgesIt(){
   var job=Job();
   Answer=(path,body)=>Tuple.Create(200,path.EndsWith("/poll")?Json.Encode(new Poll{ok=true,enabled=true,job=job}):"{\"ok\":true,\"authorized\":true}");
-  var before=Pdfs();var store=new Store();
+  var since=DateTime.UtcNow;var store=new Store();
+  var pending=Job();store.Save(new Record{id=pending.id,lease=pending.lease,hash=pending.hash,state="spooled"});
   using(var backend=new Backend("secreto"))
    Assert.True(await Program.Pass(store,backend,new Coordinator(store,backend,new Printer("PDF")),"PDF"));
-  Assert.Equal(new[]{"/poll","/jobs/"+job.id+"/start","/jobs/"+job.id+"/ack"},Requests.Select(q=>q[0].Substring(16)));
-  Assert.Contains("\"status\":\"ready\"",Requests[0][2]);Assert.Contains("spooled",Requests[2][2]);
-  Assert.NotNull(NewPdf(before));
+  // The journal's unacknowledged records are confirmed before the poll.
+  var paths=Requests.Select(q=>q[0].Substring(16)).ToList();
+  Assert.InRange(paths.IndexOf("/jobs/"+pending.id+"/ack"),0,paths.IndexOf("/poll"));Assert.Empty(store.Pending());
+  Assert.Equal(new[]{"/poll","/jobs/"+job.id+"/start","/jobs/"+job.id+"/ack"},paths.Skip(paths.Count-3));
+  Assert.Contains("\"status\":\"ready\"",Requests[paths.IndexOf("/poll")][2]);Assert.Contains("spooled",Requests.Last()[2]);
+  Assert.NotNull(NewPdf(since));
  }
 }
 }
