@@ -12,6 +12,11 @@ public class JournalTests:Local,IBackend,IPrinter{
  Task IBackend.Ack(Record r){acks.Add(new Record{id=r.id,lease=r.lease,state=r.state});return Task.FromResult(0);}
  void IPrinter.Print(Receipt r){printed++;}
  static string Folder{get{return Path.Combine(Store.Root,"journal");}}
+ [Fact]public void FirstStartCredentialsAreSavedAndLoadedBack(){
+  var token=Store.NewToken();Assert.Matches("^[0-9a-f]{64}$",token);Assert.NotEqual(token,Store.NewToken());
+  Store.SaveCredentials(new Credentials{token=token,printer="PDF"});
+  var c=Store.LoadCredentials();Assert.Equal(token,c.token);Assert.Equal("PDF",c.printer);
+ }
  [Fact]public async Task NewJobIsPrintedOnceAndAcknowledgedAsSpooled(){
   var job=Job();await new Coordinator(store,this,this).Process(job);
   Assert.Equal(1,printed);Assert.Equal("spooled",acks.Single().state);
