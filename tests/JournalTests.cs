@@ -6,7 +6,9 @@ using System.Threading.Tasks;
 using Xunit;
 namespace Raltetix.Tests {
 public class JournalTests:Local,IBackend,IPrinter{
- readonly Store store=new Store();readonly List<Record> acks=new List<Record>();
+ readonly Store store;readonly List<Record> acks=new List<Record>();
+ // In the body, so that the base class moves the data folder first.
+ public JournalTests(){store=new Store();}
  int printed;bool authorize=true;
  Task<bool> IBackend.Start(Job j){return Task.FromResult(authorize);}
  Task IBackend.Ack(Record r){acks.Add(new Record{id=r.id,lease=r.lease,state=r.state});return Task.FromResult(0);}
