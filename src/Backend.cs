@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 namespace Raltetix {
 public sealed class Credentials{public string token,printer;}
 public sealed class Poll{public bool ok,enabled;public Job job;public string warning;}
@@ -24,7 +25,7 @@ public sealed class Backend:IBackend,IDisposable{
   http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false});
   http.Timeout=TimeSpan.FromSeconds(35);
  }
- public async System.Threading.Tasks.Task<T> Post<T>(string path,object body){
+ public async Task<T> Post<T>(string path,object body){
   // Under ResponseHeadersRead, HttpClient.Timeout ends at the headers. This token also bounds
   // reading the body.
   using(var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(35)))
@@ -50,11 +51,11 @@ public sealed class Backend:IBackend,IDisposable{
    }
   }
  }
- public async System.Threading.Tasks.Task<bool> Start(Job j){
+ public async Task<bool> Start(Job j){
   var r=await Post<Answer>("/jobs/"+j.id+"/start",new{lease=j.lease,hash=j.hash});
   // Printing goes ahead only when both ok and authorized are true.
   return r.ok&&r.authorized;}
- public async System.Threading.Tasks.Task Ack(Record r){
+ public async Task Ack(Record r){
   await Post<Answer>("/jobs/"+r.id+"/ack",new{lease=r.lease,state=r.state});}
  public void Dispose(){http.Dispose();}
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 namespace Raltetix {
 public sealed class Item{public string name;public int quantity;public long line_units;}
 public sealed class Qr{public string text;public string[] modules;public int quiet;}
@@ -145,12 +146,12 @@ public static class Ticket{
  }
 }
 public interface IJournal{Record Find(string id);void Save(Record record);}
-public interface IBackend{System.Threading.Tasks.Task<bool> Start(Job j);System.Threading.Tasks.Task Ack(Record r);}
+public interface IBackend{Task<bool> Start(Job j);Task Ack(Record r);}
 public interface IPrinter{void Print(Receipt receipt);}
 public sealed class Coordinator{
  readonly IJournal journal;readonly IBackend backend;readonly IPrinter printer;
  public Coordinator(IJournal j,IBackend b,IPrinter p){journal=j;backend=b;printer=p;}
- public async System.Threading.Tasks.Task Process(Job job){
+ public async Task Process(Job job){
   Ticket.Validate(job);
   // A known job is never printed again, only confirmed if not yet acknowledged. A new lease, or
   // the empty lease of a blocked entry, swaps in an uncertain record under the current lease.
@@ -178,7 +179,7 @@ public sealed class Coordinator{
   }
   await Confirm(record);
  }
- public async System.Threading.Tasks.Task Confirm(Record record){
+ public async Task Confirm(Record record){
   // acked is set only after the backend accepts. If the save then fails, the record stays pending
   // and is acknowledged again.
   await backend.Ack(record);record.acked=true;journal.Save(record);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -67,7 +68,7 @@ public sealed class Store:IJournal{
    if(File.Exists(blocked))File.Delete(file);else File.Move(file,blocked);
   }
  }
- public System.Collections.Generic.IEnumerable<Record> Pending(){
+ public IEnumerable<Record> Pending(){
   Recover();
   return Directory.EnumerateFiles(folder,"*.dat").Select(f=>Json.Decode<Record>(Unprotect(File.ReadAllBytes(f)))).Where(r=>!r.acked).ToArray();
  }
