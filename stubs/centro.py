@@ -10,7 +10,7 @@ parser.add_argument("--port", type=int, default=8765)
 parser.add_argument("--latest", help="the agent version to warn about when the agent's differs")
 parser.add_argument("--disabled", action="store_true")
 args = parser.parse_args()
-jobs = {}  # file name -> {id, hash, receipt, lease, started, state}
+jobs = {}  # file name -> {id, hash, receipt, lease, started, state, file}
 turn = 0
 
 
